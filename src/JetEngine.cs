@@ -222,7 +222,7 @@ namespace JetLoginTool.Engine
             try
             {
                 HttpWebRequest req;
-                myHttpHandler.getResponse(req = myHttpHandler.nextRequest(this.mySettings.CurrentLocation.InternalUrl));
+                myHttpHandler.getResponse(req = myHttpHandler.nextRequest(this.mySettings.CurrentLocation.InternalUrl)).Close();
                 if (req.Address.AbsoluteUri.TrimEnd('/', '\\', '#', '?') == this.mySettings.CurrentLocation.InternalUrl.TrimEnd('/', '\\', '#', '?') && req.HaveResponse)
                 {
                     canLoads = true;

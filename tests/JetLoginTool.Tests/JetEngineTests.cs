@@ -1,0 +1,128 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using JetLoginTool.Engine;
+using Xunit;
+
+// The settings file and the stand-in's port are shared, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JetLoginTool.Tests
+{
+    /// <summary> Runs the engine against the stand-in Jet login service of stubs/, one at a time on its port. </summary>
+    public class JetEngineTests : IDisposable
+    {
+        private readonly StringWriter log = new StringWriter();
+        private readonly TextWriter serviceLog;
+        private readonly ManualResetEvent halted = new ManualResetEvent(false);
+        private JetLoginService.JetLoginService service;
+        private JetSettings settings;
+        private JetEngine engine;
+
+        public JetEngineTests()
+        {
+            this.serviceLog = TextWriter.Synchronized(this.log);
+        }
+
+        private void startService()
+        {
+            this.service = new JetLoginService.JetLoginService("alice", "secret", 10000000, this.serviceLog);
+            this.service.Start();
+        }
+
+        private void startEngine(string password)
+        {
+            this.settings = JetSettings.loadSettings();
+            this.settings.LocationName = "Campus";
+            this.settings.Username = "alice";
+            this.settings.Password = EncryptionHandler.EncryptString(password);
+            this.engine = new JetEngine(this.settings);
+            this.engine.JetEngineHalted += (sender, e) => this.halted.Set();
+            this.engine.startAutoLogin();
+        }
+
+        private string serviceLines()
+        {
+            lock (this.serviceLog)
+            {
+                return this.log.ToString();
+            }
+        }
+
+        private static void waitFor(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 20000)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.True(condition());
+        }
+
+        public void Dispose()
+        {
+            this.engine.stopAutoLogin();
+            ((IDisposable)this.engine).Dispose();
+            if (this.service != null)
+            {
+                this.service.Stop();
+            }
+        }
+
+        [Fact]
+        public void LogsInReadsUsageAndLogsOutOnStop()
+        {
+            this.startService();
+            this.startEngine("secret");
+            waitFor(() => this.engine.ResponseCode == JetResponseCodes.Success);
+            Assert.Contains(string.Format("GET /campus/usage -> session {0}, month {1}, remaining {2}", this.engine.UsageSession, this.engine.UsageMonth, this.engine.UsageRemains), this.serviceLines());
+
+            this.engine.stopAutoLogin();
+            Assert.True(this.halted.WaitOne(10000));
+            waitFor(() => this.serviceLines().Contains("GET /campus/logout -> logged out, 1 session(s) ended"));
+        }
+
+        [Fact]
+        public void WrongPasswordHaltsTheEngine()
+        {
+            this.startService();
+            this.startEngine("wrong");
+            Assert.True(this.halted.WaitOne(20000));
+            Assert.Equal(JetResponseCodes.BadUsernamePassword, this.engine.ResponseCode);
+        }
+
+        [Fact]
+        public void NoReachableServiceWaitsForNetwork()
+        {
+            this.startEngine("secret");
+            waitFor(() => this.engine.ResponseCode == JetResponseCodes.WaitingForNetwork);
+        }
+
+        [Fact]
+        public void PickingALocationLogsInThere()
+        {
+            this.startService();
+            this.startEngine("secret");
+            waitFor(() => this.engine.ResponseCode == JetResponseCodes.Success);
+            this.settings.LocationName = "City";
+            waitFor(() => this.serviceLines().Contains("POST /city/login -> Login Accepted"));
+        }
+    }
+
+    public class JetResponseCodeTests
+    {
+        [Theory]
+        [InlineData("<p>Login Accepted</p>", JetResponseCodes.Success)]
+        [InlineData("Your login is being processed", JetResponseCodes.JetProcessing)]
+        [InlineData("Username or password is incorrect", JetResponseCodes.BadUsernamePassword)]
+        [InlineData("Your account is inactive", JetResponseCodes.JetBroken)]
+        [InlineData("Login Accepted, account inactive", JetResponseCodes.JetBroken)]
+        [InlineData("login accepted", JetResponseCodes.UnknownError)]
+        [InlineData("Service unavailable", JetResponseCodes.UnknownError)]
+        public void ResponseTextsAreClassified(string text, JetResponseCodes expected)
+        {
+            Assert.Equal(expected, JetEngine.JetResponseStringToResponseCode(text));
+        }
+    }
+}
