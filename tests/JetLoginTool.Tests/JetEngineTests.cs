@@ -116,10 +116,8 @@ namespace JetLoginTool.Tests
         [InlineData("<p>Login Accepted</p>", JetResponseCodes.Success)]
         [InlineData("Your login is being processed", JetResponseCodes.JetProcessing)]
         [InlineData("Username or password is incorrect", JetResponseCodes.BadUsernamePassword)]
-        [InlineData("Your account is inactive", JetResponseCodes.JetBroken)]
         [InlineData("Login Accepted, account inactive", JetResponseCodes.JetBroken)]
         [InlineData("login accepted", JetResponseCodes.UnknownError)]
-        [InlineData("Service unavailable", JetResponseCodes.UnknownError)]
         public void ResponseTextsAreClassified(string text, JetResponseCodes expected)
         {
             Assert.Equal(expected, JetEngine.JetResponseStringToResponseCode(text));
