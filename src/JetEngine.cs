@@ -89,9 +89,10 @@ namespace JetLoginTool.Engine
 
         private void registerForNetworkEvents()
         {
-            // Each call adds another subscription, and the resume handler calls this again. One
-            // network change can therefore notify the worker several times, but NotifyWorker caps
-            // pending forced logins at 2.
+            // The resume handler calls this again, so any earlier subscription is removed first and
+            // the engine holds one of each, which Dispose removes.
+            NetworkChange.NetworkAddressChanged -= NotifyWorkerEventHandler;
+            NetworkChange.NetworkAvailabilityChanged -= NotifyWorkerEventHandler;
             NetworkChange.NetworkAddressChanged += NotifyWorkerEventHandler;
             NetworkChange.NetworkAvailabilityChanged += NotifyWorkerEventHandler;
         }
@@ -144,7 +145,8 @@ namespace JetLoginTool.Engine
 
         /// <summary> Retrieves usage data from the jet login page. It is expected
         /// that the cookie corresponding to login has already been received. </summary>
-        private JetResponseCodes LoadRefreshText()
+        /// <param name="loginIfNeeded"> false when called from a login, which then reports an unreadable usage page as JetBroken. </param>
+        private JetResponseCodes LoadRefreshText(bool loginIfNeeded = true)
         {
             // Jet Login text regex's
             // "Used this session: [result]<br>"
@@ -167,12 +169,13 @@ namespace JetLoginTool.Engine
                     // if the above occured, we have already logged in then logged out. Attempt another login.
                     myHttpHandler.clearCookies();
 
-                    resultResponse = LoginToJet();
+                    resultResponse = loginIfNeeded ? LoginToJet() : JetResponseCodes.JetBroken;
                 }
                 else
                 {
                     // The three usage values are replaced together only when all captures are
-                    // non-empty. Otherwise the previous values remain and a fresh login is tried.
+                    // non-empty. Otherwise the previous values remain and, unless called from a
+                    // login, a fresh login is tried.
                     Match sessionMatch = jetUsageSessionRegex.Match(responseText);
                     Match monthMatch = jetUsageMonthRegex.Match(responseText);
                     Match remainsMatch = jetUsageRemainsRegex.Match(responseText);
@@ -191,11 +194,11 @@ namespace JetLoginTool.Engine
                     }
                     else
                     {
-                        // LoginToJet calls back into this method after a successful login, so
-                        // checking stopWorker here lets a stop request end that chain.
+                        // LoginToJet calls back into this method after a successful login, with
+                        // loginIfNeeded false so that the two do not call each other again.
                         if (!this.stopWorker.WaitOne(0))
                         {
-                            resultResponse = LoginToJet();
+                            resultResponse = loginIfNeeded ? LoginToJet() : JetResponseCodes.JetBroken;
                         }
                         else
                         {
@@ -273,14 +276,14 @@ namespace JetLoginTool.Engine
                     }
                     else
                     {
-                        resultResponse = LoadRefreshText();
+                        resultResponse = LoadRefreshText(false);
                     }
                 }
                 else if (responseText.Contains("Username or password is incorrect"))
                 {
                     resultResponse = JetResponseCodes.BadUsernamePassword;
                 }
-                else if (responseText.Contains("Your Login is Being Processed"))
+                else if (responseText.IndexOf("Your Login is Being Processed", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     resultResponse = JetResponseCodes.JetProcessing;
                 }
@@ -456,10 +459,9 @@ namespace JetLoginTool.Engine
                         break;
                     case JetResponseCodes.NetworkError:
                         tryAgainSleepMilliseconds = 2000;
-                        // A forced attempt that hit a network error gives its retry back. The loop
-                        // condition checks forcedLoginRetries before waiting, so that retry runs
-                        // at once without the 2-second wait.
-                        if (forced)
+                        // A forced attempt that hit a network error gives its retry back after the
+                        // 2-second wait, unless a stop is requested during it.
+                        if (forced && !this.stopWorker.WaitOne(tryAgainSleepMilliseconds))
                         {
                             lock (this.forcedLoginRetriesSync)
                             {
@@ -491,10 +493,8 @@ namespace JetLoginTool.Engine
         {
             if (ResponseCodeChanged != null)
             {
-                // BeginInvoke runs handlers on a thread-pool thread, not the UI thread. It
-                // requires a single subscriber, because a multicast delegate throws
-                // ArgumentException here.
-                ResponseCodeChanged.BeginInvoke(this, new EventArgs(), null, null);
+                // Handlers run on a thread-pool thread, not the UI thread.
+                ThreadPool.QueueUserWorkItem(state => ResponseCodeChanged?.Invoke(this, new EventArgs()));
             }
         }
 
@@ -504,7 +504,7 @@ namespace JetLoginTool.Engine
         {
             if (JetEngineHalted != null)
             {
-                JetEngineHalted.BeginInvoke(this, new EventArgs(), null, null);
+                ThreadPool.QueueUserWorkItem(state => JetEngineHalted?.Invoke(this, new EventArgs()));
             }
         }
 
@@ -514,7 +514,7 @@ namespace JetLoginTool.Engine
         {
             if (ProcessingStarted != null)
             {
-                ProcessingStarted.BeginInvoke(this, new EventArgs(), null, null);
+                ThreadPool.QueueUserWorkItem(state => ProcessingStarted?.Invoke(this, new EventArgs()));
             }
         }
 
@@ -524,15 +524,17 @@ namespace JetLoginTool.Engine
         {
             if (ProcessingCompleted != null)
             {
-                ProcessingCompleted.BeginInvoke(this, new EventArgs(), null, null);
+                ThreadPool.QueueUserWorkItem(state => ProcessingCompleted?.Invoke(this, new EventArgs()));
             }
         }
 
         void IDisposable.Dispose()
         {
-            // Signals the worker to stop and removes the static power-mode subscription.
+            // Signals the worker to stop and removes the static power-mode and network subscriptions.
             this.stopWorker.Set();
             SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+            NetworkChange.NetworkAddressChanged -= NotifyWorkerEventHandler;
+            NetworkChange.NetworkAvailabilityChanged -= NotifyWorkerEventHandler;
         }
     }
 }

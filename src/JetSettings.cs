@@ -269,10 +269,10 @@ namespace JetLoginTool.Engine
             this.startMinimised = inJetSettings.StartMinimised;
             this.startWithWindows = inJetSettings.StartWithWindows;
             this.locationName = inJetSettings.LocationName;
+            this.Locations = Location.loadLocations();
             this.SetCurrentLocation();
             this.successBalloonTimeout = inJetSettings.SuccessBalloonTimeout;
             this.errorBalloonTimeout = inJetSettings.ErrorBalloonTimeout;
-            this.Locations = Location.loadLocations();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using JetLoginTool.Engine;
 using Xunit;
@@ -19,6 +20,7 @@ namespace JetLoginTool.Tests
         private JetLoginService.JetLoginService service;
         private JetSettings settings;
         private JetEngine engine;
+        private int halts;
 
         public JetEngineTests()
         {
@@ -31,14 +33,17 @@ namespace JetLoginTool.Tests
             this.service.Start();
         }
 
-        private void startEngine(string password)
+        private void startEngine(string password, Action<Location> changeLocation = null)
         {
             this.settings = JetSettings.loadSettings();
             this.settings.LocationName = "Campus";
             this.settings.Username = "alice";
             this.settings.Password = EncryptionHandler.EncryptString(password);
+            changeLocation?.Invoke(this.settings.CurrentLocation);
             this.engine = new JetEngine(this.settings);
+            // two handlers, as a window and a tray icon would subscribe
             this.engine.JetEngineHalted += (sender, e) => this.halted.Set();
+            this.engine.JetEngineHalted += (sender, e) => Interlocked.Increment(ref this.halts);
             this.engine.startAutoLogin();
         }
 
@@ -48,6 +53,11 @@ namespace JetLoginTool.Tests
             {
                 return this.log.ToString();
             }
+        }
+
+        private int serviceLineCount(string line)
+        {
+            return this.serviceLines().Split(new[] { Environment.NewLine }, StringSplitOptions.None).Count(l => l == line);
         }
 
         private static void waitFor(Func<bool> condition)
@@ -90,6 +100,28 @@ namespace JetLoginTool.Tests
             this.startEngine("wrong");
             Assert.True(this.halted.WaitOne(20000));
             Assert.Equal(JetResponseCodes.BadUsernamePassword, this.engine.ResponseCode);
+            waitFor(() => this.halts == 1);
+        }
+
+        [Fact]
+        public void AnAcceptedLoginWithAnUnreadableUsagePageIsJetBroken()
+        {
+            this.startService();
+            this.startEngine("secret", location => location.JetPopupTextUrl = location.InternalUrl);
+            waitFor(() => this.engine.ResponseCode == JetResponseCodes.JetBroken);
+            Assert.Equal(2, this.serviceLineCount("POST /campus/login -> Login Accepted"));
+        }
+
+        [Fact]
+        public void AForcedLoginThatHitsANetworkErrorIsRetriedEveryTwoSeconds()
+        {
+            this.startService();
+            Stopwatch watch = Stopwatch.StartNew();
+            // nothing listens on port 1, while the internal page answers
+            this.startEngine("secret", location => location.JetLoginUrl = "http://127.0.0.1:1/login");
+            waitFor(() => this.serviceLineCount("GET /campus/ -> plain page") == 3);
+            Assert.True(watch.ElapsedMilliseconds > 3500);
+            Assert.Equal(JetResponseCodes.NetworkError, this.engine.ResponseCode);
         }
 
         [Fact]

@@ -57,6 +57,7 @@ namespace JetLoginTool.Tests
             JetSettings settings = new JetSettings();
             settings.LocationName = "City";
             Assert.Equal("City", settings.CurrentLocation.Name);
+            Assert.Equal("City", new JetSettings(settings).CurrentLocation.Name);
             settings.LocationName = "Nowhere";
             Assert.Equal("Campus", settings.CurrentLocation.Name);
         }
