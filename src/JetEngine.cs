@@ -52,9 +52,8 @@ namespace JetLoginTool.Engine
             // Dispose removes it.
             SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
 
-            // Boxes the counter into a separate object that serves only as the lock for
-            // forcedLoginRetries. Its value is never read.
-            this.forcedLoginRetriesSync = this.forcedLoginRetries;
+            // Serves only as the lock for forcedLoginRetries.
+            this.forcedLoginRetriesSync = new object();
         }
 
         public JetResponseCodes ResponseCode { get; private set; }
