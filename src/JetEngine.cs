@@ -130,7 +130,7 @@ namespace JetLoginTool.Engine
             }
         }
 
-        public void LogoutFromJetCallback(System.Net.HttpWebResponse response)
+        public void LogoutFromJetCallback(HttpWebResponse response)
         {
             if (response != null) {
                 string textResponse = HttpHandler.responseToString(response);
